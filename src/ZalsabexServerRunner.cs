@@ -12,6 +12,9 @@ namespace Eldelin
 
         public static string FindServer()
         {
+            string path = Path.Combine(AppContext.BaseDirectory, "ZalsabexServer");
+            if (File.Exists(path))
+                return path;
 			return null;
 		}
 	}

@@ -118,11 +118,11 @@ namespace Eldelin
             // variant gets its own lock. For example, user 1000 with an empty modifier gets
             // /tmp/.rnsem1000-.
             string lockname = Path.Combine ( "/tmp", lockfilename + Unix.getuid( ) + "-" + Utils.AppNameModifier );
-            bool locked = Utils.GetLockFile ( lockname, out acquired, out fd );
+            bool opened = Utils.GetLockFile ( lockname, out acquired, out fd );
             // The wrapper is built before the result is checked so every failure path can close
             // whatever descriptor GetLockFile returned.
             MultiProcessLock output = new MultiProcessLock ( fd );
-            if (!locked )
+            if (!opened )
             {
                 output.Close();
                 return Status.NotAvailable;
